@@ -203,6 +203,7 @@ public sealed class StationState
     public bool IsActivated => !string.IsNullOrEmpty(TokenDpapi);
 
     /// <summary>Token em claro (protegido com DPAPI no disco).</summary>
+    [JsonIgnore]
     public string? Token
     {
         get

@@ -412,3 +412,26 @@ public class WebDavClient : IDisposable
 
     public void Dispose() => _http.Dispose();
 }
+
+/// <summary>Um item remoto lido do PROPFIND; datas em UTC, ETag sem aspas.</summary>
+public sealed record WebDavItem(
+    string Name,
+    string RelativePath,
+    bool IsDirectory,
+    long Size,
+    DateTime LastModified,
+    DateTime Created,
+    string? ETag);
+
+/// <summary>Resultado do PUT: conflito (412) ou o ETag novo do servidor.</summary>
+public sealed record PutResult(bool Conflicted, string? ServerEtag = null);
+
+/// <summary>O servidor recusou o If-Match do GET ou entregou outra versão do arquivo.</summary>
+public sealed class ServerVersionChangedException : Exception
+{
+    public ServerVersionChangedException(string path, string? expectedEtag, string? servedEtag = null)
+        : base($"A versão de '{path}' mudou no servidor (ETag esperado: {expectedEtag ?? "nenhum"}, " +
+               $"servido: {servedEtag ?? "desconhecido"}).")
+    {
+    }
+}
