@@ -110,9 +110,9 @@ public sealed class PortalClient : IDisposable
             try
             {
                 using var doc = JsonDocument.Parse(text);
-                // An empty or non-string "message" leaves the generic status text in place; a
-                // non-string value throws InvalidOperationException, not JsonException.
-                if (doc.RootElement.TryGetProperty("message", out var m) && m.GetString() is { Length: > 0 } ms)
+                // An empty or non-string "message" leaves the generic status text in place.
+                if (doc.RootElement.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
+                    && m.GetString() is { Length: > 0 } ms)
                     msg = ms;
             }
             catch (JsonException) { /* corpo não-JSON: mantém a mensagem genérica */ }

@@ -344,17 +344,18 @@ public class WebDavClient : IDisposable
         var nodes = doc.SelectNodes("//D:response", ns);
         if (nodes == null) return list;
 
-        var baseUri = new Uri(_baseUrl).AbsolutePath.TrimEnd('/');
+        var baseUri = Uri.UnescapeDataString(new Uri(_baseUrl).AbsolutePath).TrimEnd('/');
 
         foreach (XmlNode node in nodes)
         {
             var hrefNode = node.SelectSingleNode("D:href", ns);
             if (hrefNode == null) continue;
 
-            var href = Uri.UnescapeDataString(hrefNode.InnerText.TrimEnd('/'));
+            var href = hrefNode.InnerText.TrimEnd('/');
 
-            // o href pode vir absoluto ("http://host/remote.php/dav/files/...") ou só o path
-            var path = href.StartsWith("/") ? href : new Uri(href).AbsolutePath;
+            // o href pode vir absoluto ("http://host/remote.php/dav/files/...") ou só o path;
+            // compara-se sem escapes, como o caminho base
+            var path = Uri.UnescapeDataString(href.StartsWith("/") ? href : new Uri(href).AbsolutePath);
 
             // Example: base path "/remote.php/dav/files/u/Docs" and href
             // "/remote.php/dav/files/u/Docs/a%20b.txt/" give "a b.txt". An href outside the base

@@ -19,7 +19,8 @@ public sealed class WindowsTests
         Assert.True(stopped.Wait(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken));
     }
 
-    [Fact]
+    // Asks the Windows Runtime for the registered roots: on Linux its failure surfaces later, from a finalizer.
+    [Fact, Trait("Host", "Windows")]
     public void SyncRootIdUsesCurrentNaming()
         => Assert.Equal("CysaNex!ana!cysanex", SyncRootManager.GetSyncRootId("ana"));
 
