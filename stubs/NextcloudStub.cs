@@ -58,13 +58,13 @@ public sealed class NextcloudStub(string root, string user, string password)
         {
             return Results.NotFound();
         }
-        var items = new[] { (path, item) }.AsEnumerable();
+        var items = new[] { (Path: path, Info: item) }.AsEnumerable();
         if (!depthZero && item is DirectoryInfo dir)
         {
-            items = items.Concat(dir.EnumerateFileSystemInfos().Select(c => ((path + "/" + c.Name).TrimStart('/'), c)));
+            items = items.Concat(dir.EnumerateFileSystemInfos().Select(c => ((path + "/" + c.Name).TrimStart('/'), (FileSystemInfo)c)));
         }
         var xml = new XElement(D + "multistatus", new XAttribute(XNamespace.Xmlns + "d", D),
-            items.Select(i => Response(i.Item1, i.Item2)));
+            items.Select(i => Response(i.Path, i.Info)));
         return Results.Content(xml.ToString(SaveOptions.DisableFormatting), "application/xml", Encoding.UTF8, 207);
     }
 

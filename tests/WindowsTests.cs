@@ -7,6 +7,8 @@ using Xunit;
 
 namespace CysaNex.Provider.Tests;
 
+// StopSignal logs to the data folder, which ConfigTests empties.
+[Collection(DataFolder.Name)]
 public sealed class WindowsTests
 {
     [Fact, Trait("Host", "Windows")]
