@@ -16,14 +16,14 @@ public sealed class NextcloudStub(string root, string user, string password)
 {
     private const string Prefix = "/remote.php/dav/files/";
     private static readonly XNamespace D = "DAV:";
+    private readonly string _authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}"));
 
     public void Map(WebApplication app) => app.MapMethods(Prefix + "{account}/{**path}",
         ["PROPFIND", "GET", "PUT", "MKCOL", "MOVE", "DELETE"], Handle);
 
     private async Task<IResult> Handle(HttpContext ctx, string account, string? path)
     {
-        var expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}"));
-        if (account != user || ctx.Request.Headers.Authorization.ToString() != expected)
+        if (account != user || ctx.Request.Headers.Authorization.ToString() != _authorization)
         {
             return Results.Unauthorized();
         }
