@@ -301,8 +301,8 @@ public static class StopSignal
     /// <summary>Instância de serviço/console: workers param e finalizam.</summary>
     public static void Listen(Action onStop)
     {
-        // AutoReset: cada sinal acorda uma espera.
-        var handle = new EventWaitHandle(false, EventResetMode.AutoReset, EventName);
+        // ManualReset: um sinal acorda todas as instâncias que esperam.
+        var handle = new EventWaitHandle(false, EventResetMode.ManualReset, EventName);
         var t = new Thread(() =>
         {
             // Blocks for the life of the process; as a background thread it does not keep the

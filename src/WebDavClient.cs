@@ -113,7 +113,7 @@ public class WebDavClient : IDisposable
         };
         req.Headers.Add("Depth", "1");
 
-        var resp = await SendAsync(req, ct);
+        using var resp = await SendAsync(req, ct);
         resp.EnsureSuccessStatusCode();
 
         var xml = await resp.Content.ReadAsStringAsync(ct);
@@ -130,7 +130,7 @@ public class WebDavClient : IDisposable
                 Content = new StringContent(PropfindBody, Encoding.UTF8, "application/xml")
             };
             req.Headers.Add("Depth", "0");
-            var resp = await SendAsync(req, ct);
+            using var resp = await SendAsync(req, ct);
             return resp.IsSuccessStatusCode || resp.StatusCode == HttpStatusCode.MultiStatus;
         }
         catch
@@ -211,7 +211,9 @@ public class WebDavClient : IDisposable
     public async Task DeleteAsync(string relativePath, CancellationToken ct = default)
     {
         var req = new HttpRequestMessage(HttpMethod.Delete, BuildUrl(relativePath));
-        var resp = await SendAsync(req, ct, timeout: LongTimeout);
+        // Uma pasta se apaga inteira: sem isso valeria o Depth 1 padrão do cliente.
+        req.Headers.Add("Depth", "infinity");
+        using var resp = await SendAsync(req, ct, timeout: LongTimeout);
         // A missing item counts as already deleted, so repeating a delete succeeds.
         if (resp.StatusCode == HttpStatusCode.NotFound) return;
         resp.EnsureSuccessStatusCode();
@@ -233,7 +235,8 @@ public class WebDavClient : IDisposable
         // Overwrite "T" lets the move replace an existing item at the destination. A 404 for the
         // source returns without error, so the caller is not told that nothing moved.
         req.Headers.Add("Overwrite", "T");
-        var resp = await SendAsync(req, ct, timeout: LongTimeout);
+        req.Headers.Add("Depth", "infinity");
+        using var resp = await SendAsync(req, ct, timeout: LongTimeout);
         if (resp.StatusCode == HttpStatusCode.NotFound) return;
         resp.EnsureSuccessStatusCode();
     }
@@ -327,7 +330,7 @@ public class WebDavClient : IDisposable
     public async Task MkColAsync(string relativePath, CancellationToken ct = default)
     {
         var req = new HttpRequestMessage(new HttpMethod("MKCOL"), BuildUrl(relativePath));
-        var resp = await SendAsync(req, ct);
+        using var resp = await SendAsync(req, ct);
         if (resp.StatusCode == HttpStatusCode.MethodNotAllowed) return;
         resp.EnsureSuccessStatusCode();
     }

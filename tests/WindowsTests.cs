@@ -12,13 +12,17 @@ namespace CysaNex.Provider.Tests;
 public sealed class WindowsTests
 {
     [Fact, Trait("Host", "Windows")]
-    public void StopSignalReachesListener()
+    public void StopSignalReachesEveryListener()
     {
+        // Two listeners stand for two other instances: one signal must stop both.
         using var stopped = new ManualResetEventSlim();
+        using var other = new ManualResetEventSlim();
         StopSignal.Listen(stopped.Set);
+        StopSignal.Listen(other.Set);
 
         Assert.True(StopSignal.SendAndWait(TimeSpan.FromSeconds(5)));
         Assert.True(stopped.Wait(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken));
+        Assert.True(other.Wait(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken));
     }
 
     // Asks the Windows Runtime for the registered roots: on Linux its failure surfaces later, from a finalizer.
