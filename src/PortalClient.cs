@@ -225,7 +225,7 @@ public sealed class StationState
             try
             {
                 if (File.Exists(FilePath))
-                    return System.Text.Json.JsonSerializer.Deserialize<StationState>(File.ReadAllText(FilePath))
+                    return JsonSerializer.Deserialize<StationState>(File.ReadAllText(FilePath))
                            ?? new StationState();
             }
             catch (Exception ex)
@@ -245,7 +245,7 @@ public sealed class StationState
             // Writing to a temporary file and then moving it over the target means a crash
             // mid-write leaves either the old station.json or the new one, never a truncated file.
             var tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(tmp, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
             File.Move(tmp, FilePath, overwrite: true);
         }
     }
@@ -262,7 +262,7 @@ public sealed class StationState
         // account.
         var user = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
         var raw = Convert.ToHexString(
-            System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(guid + "|" + user)));
+            SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(guid + "|" + user)));
         // 40 of the 64 hex characters of the SHA-256 are kept, lowercased; the same PC and Windows
         // user always yield the same value, so reactivating on that pair sends an identical
         // machine_id.
@@ -281,8 +281,8 @@ public sealed class StationState
                 return mgr.CurrentVersion.ToString();
         }
         catch { }
-        var info = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
+        var info = Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
         var plus = info.IndexOf('+');
         // The part after '+' (build metadata) is dropped, so "1.2.3+abc" reports as "1.2.3"; a '+'
         // at position 0 leaves the string whole.
