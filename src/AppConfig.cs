@@ -122,7 +122,7 @@ public static class AppConfig
         }
     }
 
-    /// <summary>Senha consciente do escopo: DPAPI (usuário atual) quando presente, legado em claro otherwise.</summary>
+    /// <summary>Senha consciente do escopo: DPAPI (usuário atual) quando presente, legado em claro caso contrário.</summary>
     public static string GetPassword(IReadOnlyDictionary<string, string> cfg)
     {
         // An empty PasswordDpapi counts as absent, so the plain Password key is used.

@@ -142,7 +142,7 @@ public class WebDavClient : IDisposable
     /// <summary>
     /// Baixa um arquivo remoto para o stream informado.
     ///
-    /// <para><paramref name="ifMatchEtag"/> (FEAT-002): se informado, o GET vai com
+    /// <para><paramref name="ifMatchEtag"/>: se informado, o GET vai com
     /// <c>If-Match</c> e, em todo caso, o <c>ETag</c> da resposta é conferido. Se o
     /// servidor não honrou a precondição (válido pela RFC, mas alguns proxies
     /// ignoram) ou entregou uma versão diferente, lança
